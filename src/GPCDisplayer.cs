@@ -368,14 +368,13 @@ internal class GPCDisplayer : MonoBehaviour
     }
 
     /// <summary>
-    /// The click is recorded before the store is opened.
+    /// HandleClickedAd tells the delegate, opens the store and records the click.
     /// </summary>
     private GPCPanelClicks.AdClickBehaviour GetAdClickDelegate(GPCPlacement placement) {
         return delegate() {
             GPCLogs.Log("Click on Ad", GPCLogs.LogLevel.SOME_EVENTS);
             GPCManager manager = gameObject.GetComponent<GPCManager>();
 			manager.HandleClickedAd(placement);
-            manager.GoToStore(placement);
         };
     }
 
@@ -394,7 +393,6 @@ internal class GPCDisplayer : MonoBehaviour
             videoUntracked = false;
             GPCManager manager = gameObject.GetComponent<GPCManager>();
 			manager.HandleClickedAd(placement);
-            manager.GoToStore(placement);
         };
     }
 
