@@ -1,24 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each test starts a fresh game: a new data folder, the default device, and a GPCManager whose
-/// delegate writes down its callbacks; the server stand-in is shared and its requests are counted
-/// from the test's start.
+/// Each test starts a fresh game: its own server stand-in, a new data folder, the default device,
+/// and a GPCManager whose delegate writes down its callbacks.
 /// </summary>
-public abstract class KitTest : GPCManager.GPCDelegate
+public abstract class KitTest : GPCManager.GPCDelegate, IDisposable
 {
-    protected static readonly CampaignServer server = CampaignServer.Start();
+    protected readonly CampaignServer server = CampaignServer.Start();
     protected readonly List<string> events = new List<string>();
     protected readonly StringWriter log = new StringWriter();
     protected GPCManager manager;
-    private readonly int firstRequest = server.Requests.Length;
 
     protected KitTest()
     {
@@ -50,7 +47,9 @@ public abstract class KitTest : GPCManager.GPCDelegate
         Assert.True(Wait(() => events.Contains("SdkReady")));
     }
 
-    protected string[] Received() => server.Requests.Skip(firstRequest).ToArray();
+    protected string[] Received() => server.Requests;
+
+    public void Dispose() => server.Dispose();
 
     protected static RectTransform Picture(string panel = "PanelFullscreen(Clone)") =>
         (RectTransform)GameObject.Find(panel)?.transform.GetChild(0);
