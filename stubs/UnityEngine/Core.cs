@@ -60,7 +60,6 @@ namespace UnityEngine
 
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
-        public int childCount => children.Count;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -129,12 +128,6 @@ namespace UnityEngine
         }
 
         private static bool IsLandscape(ScreenOrientation o) => o == ScreenOrientation.LandscapeLeft || o == ScreenOrientation.LandscapeRight;
-
-        public static void SetResolution(int newWidth, int newHeight, bool fullscreen)
-        {
-            width = newWidth;
-            height = newHeight;
-        }
     }
 
     public enum RuntimePlatform { OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxEditor = 16 }

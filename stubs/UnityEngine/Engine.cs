@@ -129,10 +129,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -214,7 +211,6 @@ namespace UnityEngine
             {
                 case WaitForSeconds _: return Now >= co.resumeAt;
                 case AsyncOperation op: return op.isDone;
-                case Coroutine inner: return inner.finished;
                 default: return true;
             }
         }

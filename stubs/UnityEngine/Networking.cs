@@ -45,7 +45,7 @@ namespace UnityEngine.Networking
         public override bool isDone => task.IsCompleted;
     }
 
-    public class UnityWebRequest : IDisposable
+    public class UnityWebRequest
     {
         private static readonly HttpClient client = new HttpClient();
 
@@ -105,8 +105,6 @@ namespace UnityEngine.Networking
                 error = e.Message;
             }
         }
-
-        public void Dispose() { }
     }
 
     public static class UnityWebRequestTexture
