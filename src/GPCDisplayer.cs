@@ -275,7 +275,8 @@ internal class GPCDisplayer : MonoBehaviour
 
     /// <summary>
     /// Polls until the player is prepared, because texture dimensions exist only then. If the panel
-    /// is destroyed meanwhile, the ad is reported closed and nothing is shown.
+    /// is destroyed meanwhile, or the player reports an error, the ad is reported closed and nothing
+    /// is shown.
     /// </summary>
     private IEnumerator PlayFullscreenVideo(GPCPlacement placement, UnityEngine.Events.UnityAction didShowCallback) {
         if (fullscreenVideoPrefab == null)
@@ -289,12 +290,12 @@ internal class GPCDisplayer : MonoBehaviour
         RectTransform pictureRect = panel.transform.GetChild(0).GetComponent<RectTransform>();
         RawImage image = pictureRect.gameObject.GetComponent<RawImage>();
         VideoPlayer videoPlayer = pictureRect.gameObject.GetComponent<VideoPlayer>();
-        // The AudioSource is added to this object, not the panel, so Destroy(panel) leaves it in
-        // place.
-        AudioSource audioSource = gameObject.AddComponent<AudioSource>();
+        // The AudioSource is added to the panel, so Destroy(panel) removes it too.
+        AudioSource audioSource = panel.AddComponent<AudioSource>();
         videoPlayer.EnableAudioTrack(0, true);
         videoPlayer.SetTargetAudioSource(0, audioSource);
         videoPlayer.url = placement.GetVideoPath();
+        videoPlayer.errorReceived += (source, message) => Destroy(panel);
 
         videoPlayer.Prepare();
 
@@ -413,9 +414,10 @@ internal class GPCDisplayer : MonoBehaviour
     private IEnumerator WaitForVideoEnd(GPCPlacement placement, VideoPlayer currentVideo, GameObject panel) {
         videoUntracked = true;
 
-        // frameCount 0 means the length is not known yet, so waiting continues. frame is a long
-        // and is cast to compare with the ulong frameCount.
-        while (currentVideo != null && (currentVideo.frameCount == 0UL || !currentVideo.frameCount.Equals((ulong)currentVideo.frame)))
+        // frameCount 0 means the length is not known yet, so waiting continues. Frames are numbered
+        // from 0, so the last one is frameCount - 1; frame is a long and is cast to compare with the
+        // ulong frameCount.
+        while (currentVideo != null && (currentVideo.frameCount == 0UL || !currentVideo.frameCount.Equals((ulong)(currentVideo.frame + 1))))
         {
             yield return null;
         }

@@ -56,11 +56,13 @@ internal class GPCDownloader : MonoBehaviour
         // is.
         if (www.isNetworkError || www.isHttpError) {
             GPCLogs.LogError("Error " + www.responseCode + " : " + www.error);
+            www.Dispose();
             gameObject.GetComponent<GPCManager>().HandleLoadingFailed();
             yield break;
         } 
 
         string conf = www.downloadHandler.text;
+        www.Dispose();
         // JsonUtility maps fields by name, and missing keys stay default. A missing success
         // therefore takes the failure branch. Malformed JSON throws ArgumentException and ends the
         // coroutine without HandleLoadingFailed.

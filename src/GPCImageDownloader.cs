@@ -119,6 +119,7 @@ internal class GPCImageDownloader : MonoBehaviour
             yield return new WaitForSeconds(2 * assetInfos.attempts);
             Reload(assetInfos); 
         }
+        www.Dispose();
     }
     
     internal WWWForm GetSaveBody(string media, string action)

@@ -347,7 +347,8 @@ public class GPCManager : MonoBehaviour
             if(placement.GetName().Equals(name))
             {
                 // Unlike fullscreen, every placement with this name gets the ready callback.
-                placement.SetResourceReadyCallback(new GPCPlacement.HandleReadyPlacement (gpcdelegate.PlacementReady));
+                if(gpcdelegate != null)
+                    placement.SetResourceReadyCallback(new GPCPlacement.HandleReadyPlacement (gpcdelegate.PlacementReady));
                 imageDownloader.LoadResources(placement);
                 if(placement_toReturn == null)
                     placement_toReturn = placement;
@@ -453,7 +454,8 @@ public class GPCManager : MonoBehaviour
         // DidShowAd and the impression are deferred until the displayer invokes this callback.
         UnityEngine.Events.UnityAction callback = () => 
         { 
-            gpcdelegate.DidShowAd(placementToShow); 
+            if(gpcdelegate != null)
+                gpcdelegate.DidShowAd(placementToShow); 
             tracker.TrackImpression(placementToShow); 
         };
         
@@ -600,7 +602,7 @@ public class GPCManager : MonoBehaviour
             {
                 GPCPlacement placement = nativePlacements[i];
                 // Collects every native of the name ready at this moment, which can be more than
-                // were asked for.
+                // were asked for; only the chosen ones are handed on.
                 if(placement.GetName().Equals(pendingNativePlacement.GetName()) && placement.IsReady())
                 {
                     currentNatives.Add(placement);
@@ -612,7 +614,7 @@ public class GPCManager : MonoBehaviour
                 tracker.TrackImpression(native);
                 native.SetSeen(true);
             }
-            pendingNativeCallback(pendingNativePlacement, GetInfoList(currentNatives));
+            pendingNativeCallback(pendingNativePlacement, GetInfoList(chosenNatives));
             pendingNativeCallback = null;
             pendingNativePlacement = null;
         }

@@ -39,5 +39,6 @@ internal class GPCTracker : MonoBehaviour
         if (www.isNetworkError || www.isHttpError) {
             GPCLogs.LogError("Tracking " + url + " failed for placement " + placement.GetID() + " : " + www.error);
         }
+        www.Dispose();
     }
 }

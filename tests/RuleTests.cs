@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -99,6 +100,31 @@ public class RuleTests : KitTest
         }
         Assert.Equal(2, events.Where(e => e.StartsWith("DidShowAd")).Take(2).Distinct().Count());
         Assert.Contains("Refreshing all 'seen' flags for menu placements", log.ToString());
+    }
+
+    [Fact]
+    public void A_video_that_cannot_be_prepared_closes_its_panel()
+    {
+        StartKit();
+        GPCPlacement video = manager.CreateFullscreenPlacement("level_end");
+        Assert.True(Wait(() => video.IsReady()));
+        File.Delete(Directory.GetFiles(Application.persistentDataPath, "*.mp4").Single());
+        Assert.True(manager.ShowInterstitial(video));
+        Assert.True(Wait(() => events.Contains("DidCloseAd 13")));
+        Assert.Null(GameObject.Find("PanelFullscreenVideo(Clone)"));
+        Assert.DoesNotContain("DidShowAd 13", events);
+    }
+
+    [Fact]
+    public void Without_a_delegate_placements_are_still_made_shown_and_tracked()
+    {
+        manager.Init(null);
+        Assert.True(Wait(() => manager.IsReady()));
+        Assert.NotNull(manager.CreateSquareVideoPlacement("square"));
+        GPCPlacement menu = manager.CreateFullscreenPlacement("menu");
+        Assert.True(Wait(() => menu.IsReady()));
+        Assert.True(manager.ShowInterstitial(menu));
+        Assert.True(Wait(() => Received().Any(r => r.Contains("/track/impression"))));
     }
 
     [Fact]

@@ -77,6 +77,8 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest() => new UnityWebRequestAsyncOperation { task = Send() };
 
+        public void Dispose() => content?.Dispose();
+
         private async Task Send()
         {
             HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), url) { Content = content };

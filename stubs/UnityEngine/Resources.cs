@@ -132,12 +132,16 @@ namespace UnityEngine.UI
 namespace UnityEngine.Video
 {
     /// <summary>
-    /// Prepared on a later frame when its url is an existing file; then its picture is 1920x1080 and
-    /// it has 60 frames, advancing one a frame once playing.
+    /// Prepared on a later frame when its url is an existing file, else it reports an error; then its
+    /// picture is 1920x1080 and it has 60 frames, numbered 0 to 59, advancing one a frame once playing.
     /// </summary>
     public sealed class VideoPlayer : Behaviour
     {
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
+
         private bool preparing, playing;
+
+        public event ErrorEventHandler errorReceived;
 
         public string url { get; set; }
         public bool isPrepared { get; private set; }
@@ -157,7 +161,10 @@ namespace UnityEngine.Video
                 isPrepared = true;
                 texture = new Texture2D(1920, 1080);
             }
-            if (playing && (ulong)frame < frameCount)
+            else if (preparing)
+                errorReceived?.Invoke(this, "Cannot read " + url);
+            preparing = false;
+            if (playing && (ulong)frame + 1 < frameCount)
                 frame++;
         }
     }
