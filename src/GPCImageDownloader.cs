@@ -145,18 +145,18 @@ internal class GPCImageDownloader : MonoBehaviour
         public bool icon;
         public int attempts;
         
-        public LoadingInfos(string u, bool v, bool i, DownloadDelegate l)
+        public LoadingInfos(string url, bool video, bool icon, DownloadDelegate callback)
         {
-            url = u;
-            video = v;
-            icon = i;
+            this.url = url;
+            this.video = video;
+            this.icon = icon;
             attempts = 0;
             callbacks = new List<DownloadDelegate>();
-            AddCallback(l);
+            AddCallback(callback);
         }
         
-        public void AddCallback (DownloadDelegate l) {
-            callbacks.Add(l);
+        public void AddCallback (DownloadDelegate callback) {
+            callbacks.Add(callback);
         }
     }
     #endregion
