@@ -40,8 +40,6 @@ internal class GPCDisplayer : MonoBehaviour
         buffer = new Dictionary<string, Texture2D>();
         PrepareCanvas();
 
-        RectTransform canvasTransform = GPCCanvas.GetComponent<RectTransform>();
-
         float widthCanvasRatio = CanvasResolutionW / screenSize.x;
         float heightCanvasRatio = CanvasResolutionH / screenSize.y;
         // The geometric mean matches the scaler's matchWidthOrHeight of 0.5. For a screenSize of
@@ -350,9 +348,6 @@ internal class GPCDisplayer : MonoBehaviour
     {
         GPCLogs.Log("Show app_page " + placement.GetName(), GPCLogs.LogLevel.FEW_EVENTS);
 
-        bool isLandscapeOrientation = GPCTools.IsLandscape();
-        
-
         placement.SetSeen(true);
         return true;
     }
@@ -360,9 +355,6 @@ internal class GPCDisplayer : MonoBehaviour
     private bool ShowEmbedPlacement(GPCPlacement placement, UnityEngine.Events.UnityAction didShowCallback)
     {
         GPCLogs.Log("Show embed " + placement.GetName(), GPCLogs.LogLevel.FEW_EVENTS);
-
-        bool isLandscapeOrientation = GPCTools.IsLandscape();
-        
 
         placement.SetSeen(true);
         return true;
