@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using UnityEngine.Video;
 using Xunit;
 
-/// <summary>One test a job of shared/JOBS.md, through GPCManager as a game calls it.</summary>
+/// <summary>One test for each thing a game asks of the kit, through GPCManager as a game calls it.</summary>
 public class JobTests : KitTest
 {
     private int LastShown() => int.Parse(events.Last(e => e.StartsWith("DidShowAd")).Split(' ')[1]);
